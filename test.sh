@@ -9,6 +9,7 @@ fi
 case "$(uname -m)" in aarch64 | arm64) rid=win-arm64 ;; *) rid=win-x64 ;; esac
 # Wine's Mono and Gecko are left out of the new prefix; the runs need mscoree, so only this line
 # turns it off.
+mkdir -p "$here/out"
 if [ ! -f "$here/out/wine/system.reg" ]; then
     WINEPREFIX="$here/out/wine" WINEDEBUG=-all WINEDLLOVERRIDES="mscoree,mshtml=" /usr/lib/wine/wine64 wineboot -i
 fi

@@ -7,9 +7,9 @@ if [ ! -x /usr/lib/wine/wine64 ]; then
     apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y wine64
 fi
 case "$(uname -m)" in aarch64 | arm64) rid=win-arm64 ;; *) rid=win-x64 ;; esac
+mkdir -p "$here/out"
 # Wine's Mono and Gecko are left out of the new prefix; the runs need mscoree, so only this line
 # turns it off.
-mkdir -p "$here/out"
 if [ ! -f "$here/out/wine/system.reg" ]; then
     WINEPREFIX="$here/out/wine" WINEDEBUG=-all WINEDLLOVERRIDES="mscoree,mshtml=" /usr/lib/wine/wine64 wineboot -i
 fi

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Xunit;
 
@@ -229,7 +228,7 @@ public class UpdaterTests
         while (!condition()) { Assert.True(DateTime.Now < deadline); Thread.Sleep(200); }
     }
 
-    private static string Text(string path) => File.ReadAllText(path, Encoding.UTF8);
+    private static string Text(string path) => File.ReadAllText(path);
 
     private static JsonElement Json(string path) => JsonDocument.Parse(Text(path)).RootElement;
 

@@ -1,9 +1,3 @@
-using System;
-using System.IO.Compression;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace PoeAutoPricerUpdater
 {
     internal sealed class Options

@@ -279,8 +279,7 @@ internal static class Program
             return work;
         }
 
-        string marker2 = Path.Combine(rootPath, "_update", "installer.ok");
-        WriteJsonAtomically(marker2, JsonObject(
+        WriteJsonAtomically(Path.Combine(rootPath, "_update", "installer.ok"), JsonObject(
             ("version", JsonStr(o.ToVersion)), ("stamp", JsonStr(stamp)), ("pid", proc.Id.ToString())));
         return work;
     }
